@@ -380,7 +380,7 @@ class Window : Form
 		foreach (var other in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Program.Game)))
 		{
 			// Only our own client, not some other copy that happens to be running.
-			try { if (other.MainModule.FileName.StartsWith(dir + "\\", StringComparison.OrdinalIgnoreCase)) return true; }
+			try { if (other.MainModule.FileName.StartsWith(dir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return true; }
 			catch (System.ComponentModel.Win32Exception) { return true; }   // Admin's, so it is playing.
 			catch (InvalidOperationException) { }                           // Just left.
 		}

@@ -98,7 +98,7 @@ internal static class Program
         // The OR adds TLS 1.2 to the protocols already enabled instead of replacing them.
         ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
 
-        string folder = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
+        string folder = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
         // If the game executable or the marker file already sits beside the launcher, that folder
         // is the install. Otherwise the install is the folderName subfolder.
         bool generic = File.Exists(Path.Combine(folder, Game)) || File.Exists(Path.Combine(folder, Updater.Marker));
@@ -188,8 +188,8 @@ internal class Updater
     /// </summary>
     private string Local(string relative)
     {
-        string full = Path.GetFullPath(Path.Combine(dir, relative.Replace('/', '\\')));
-        if (!full.StartsWith(dir + "\\", StringComparison.OrdinalIgnoreCase))
+        string full = Path.GetFullPath(Path.Combine(dir, relative.Replace('/', Path.DirectorySeparatorChar)));
+        if (!full.StartsWith(dir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException(relative);
         return full;
     }

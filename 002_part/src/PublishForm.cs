@@ -248,7 +248,7 @@ class PublishForm : Form
         int scanned = 0;
         foreach (var f in all)
         {
-            var rel = f.Substring(game.Length).TrimStart('\\');
+            var rel = f.Substring(game.Length).TrimStart(Path.DirectorySeparatorChar);
             if (excludes.Any(x => Match(rel, x))) continue;
             // The patcher is skipped during the scan and added again from patcherExe, so the
             // current build is always the one published.
