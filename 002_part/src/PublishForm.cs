@@ -438,7 +438,7 @@ class PublishForm : Form
 
     void FtpMove(string from, string to)
     {
-        var req = Ftp(from, WebRequestMethods.Ftp.Rename); req.RenameTo = to;
+        var req = Ftp(from, WebRequestMethods.Ftp.Rename); req.RenameTo = Path.GetFileName(to);
         // If the rename fails, the target is deleted and the rename is tried once more. A failure
         // on that second rename propagates.
         try { req.GetResponse().Close(); }
@@ -446,7 +446,7 @@ class PublishForm : Form
         {
             // Some servers refuse to rename over an existing file
             try { var d = Ftp(to, WebRequestMethods.Ftp.DeleteFile); d.GetResponse().Close(); } catch (WebException) { }
-            var r = Ftp(from, WebRequestMethods.Ftp.Rename); r.RenameTo = to; r.GetResponse().Close();
+            var r = Ftp(from, WebRequestMethods.Ftp.Rename); r.RenameTo = Path.GetFileName(to); r.GetResponse().Close();
         }
     }
 
