@@ -227,8 +227,15 @@ class Window : Form
 			// sample counts.
 			System.Threading.ThreadPool.QueueUserWorkItem(delegate { if (!Program.Preview) community = Community(); });
 		};
+		// The corner is saved first, as "x,y" for ParsePoint, so the relaunch opens where this one was;
+		// a minimised window has no corner worth keeping, and before the install folder exists there
+		// is nowhere to keep it.
 		// The relaunch passes "--server " followed by Program.Server.
-		FormClosing += delegate { if (restart) Process.Start(Assembly.GetExecutingAssembly().Location, "--server " + Program.Server); };
+		FormClosing += delegate
+		{
+			if (Directory.Exists(dir) && WindowState == FormWindowState.Normal) File.WriteAllText(Path.Combine(dir, "posizione_finestra.txt"), Location.X + "," + Location.Y);
+			if (restart) Process.Start(Assembly.GetExecutingAssembly().Location, "--server " + Program.Server);
+		};
 	}
 
 	protected override CreateParams CreateParams
