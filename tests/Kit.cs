@@ -30,7 +30,7 @@ static class Kit
         return d;
     }
 
-    public static string P(string dir, string relative) { return Path.Combine(dir, relative.Replace('/', Path.DirectorySeparatorChar)); }
+    public static string P(string dir, string relative) { return Path.Combine(dir, relative); }
 
     /// <summary>
     /// Publisher.exe with what it needs beside it; key copies the shared signing key, so no new one

@@ -136,9 +136,9 @@ public class PatcherTests
 
         Kit.Call(w, "OnKeyDown", new KeyEventArgs(Keys.Return));
         Assert.True(w.IsDisposed);
-        for (int i = 0; i < 100 && !File.Exists(Kit.P(dir, "started.txt")); i++) Thread.Sleep(100);
-        Thread.Sleep(200);
-        Assert.Equal(new[] { dir, "-w 1" }, File.ReadAllLines(Kit.P(dir, "started.txt")));
+        var started = Kit.P(dir, "started.txt");
+        for (int i = 0; i < 100 && !(File.Exists(started) && File.ReadAllLines(started).Length == 2); i++) Thread.Sleep(100);
+        Assert.Equal(new[] { dir, "-w 1" }, File.ReadAllLines(started));
     }
 
     [Fact]
