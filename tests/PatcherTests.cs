@@ -55,7 +55,8 @@ public class PatcherTests
             File.Copy(Kit.P(Kit.Bin, "Patcher.exe"), Kit.P(game, "My_ServerPatcher.exe"));
             File.Copy(Kit.P(d, "skin.json"), Kit.P(game, "skin.json"));
             File.Copy(Kit.P(Shared.Game, "game.exe"), Kit.P(game, "game.exe"));
-            Assert.Equal(0, Kit.Mono(game, "My_ServerPatcher.exe --server " + web.Url));
+            // Given without its trailing slash, the address still gets one.
+            Assert.Equal(0, Kit.Mono(game, "My_ServerPatcher.exe --server " + web.Url.TrimEnd('/')));
             var relaunched = Kit.Started(game);
             foreach (var id in relaunched.Keys) Process.GetProcessById(id).Kill();
             Assert.Contains(relaunched.Values, line => line.Contains("My_ServerPatcher.exe --server " + web.Url));

@@ -90,7 +90,7 @@ internal static class Program
         // unknown names are ignored, and a later pair overrides an earlier one.
         for (int i = 0; i + 1 < args.Length; i += 2)
         {
-            if (args[i] == "--server") Server = args[i + 1];
+            if (args[i] == "--server") Server = args[i + 1].EndsWith("/") ? args[i + 1] : args[i + 1] + "/";
             if (args[i] == "--foto") foto = args[i + 1];
             if (args[i] == "--preview") Preview = true;
             if (args[i] == "--pos") at = ParsePoint(args[i + 1]);

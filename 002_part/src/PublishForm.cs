@@ -352,10 +352,12 @@ class PublishForm : Form
     /// </summary>
     string Run(string exe, string args, out int code)
     {
-        var p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true });
-        string o = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-        p.WaitForExit(); code = p.ExitCode;
-        return o;
+        using (var p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true }))
+        {
+            string o = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+            p.WaitForExit(); code = p.ExitCode;
+            return o;
+        }
     }
 
     /// <summary>
@@ -392,6 +394,7 @@ class PublishForm : Form
             Run("scp", KeyArg + "-q \"" + it.Path + "\" \"" + host + ":" + tmp + "\"", out code);
             if (code != 0) throw new Exception("Upload failed: " + it.Name);
             Run("ssh", KeyArg + "\"" + host + "\" \"chmod 644 " + Sq(tmp) + " && mv " + Sq(tmp) + " " + Sq(rdir + "/files/" + it.Hash) + "\"", out code);
+            if (code != 0) throw new Exception("Upload failed: " + it.Name);
             done += it.Size;
             // Progress is weighted by bytes. Half of total sent gives 55 + 20 = 75.
             Progress(55 + (int)(40 * done / total));
