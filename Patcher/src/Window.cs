@@ -252,13 +252,13 @@ class Window : Form
 		// every frame.
 		var pic = new Bitmap(W, H, PixelFormat.Format32bppPArgb);
 		using (var g = Graphics.FromImage(pic))
-		using (var hold = Res("sfondo.jpg"))
+		using (var photo = Res("sfondo.jpg"))
 		{
 			g.InterpolationMode = InterpolationMode.HighQualityBicubic;
 			// The larger ratio makes the picture cover both sides, and the overhang is centred; a
 			// 1920×1080 picture scales by 0.593 to 1138 wide, losing 19 px at each side.
-			float wide = Math.Max((float)W / hold.Width, (float)H / hold.Height);
-			g.DrawImage(hold, (W - hold.Width * wide) / 2, (H - hold.Height * wide) / 2, hold.Width * wide, hold.Height * wide);
+			float scale = Math.Max((float)W / photo.Width, (float)H / photo.Height);
+			g.DrawImage(photo, (W - photo.Width * scale) / 2, (H - photo.Height * scale) / 2, photo.Width * scale, photo.Height * scale);
 			// Each brush rectangle starts a pixel before and ends at the edge of its fill, so the
 			// gradient's span covers every filled row; the top fades from alpha 190 to clear over
 			// 130 px.
@@ -602,15 +602,15 @@ class Window : Form
 		if (K.portal != null) Glow(g, K.portal[0], K.portal[1], 90 + (float)(flash * 110), 95 + (float)(flash * 100), FireColor, 45 + (int)(flash * 80 + Math.Sin(seconds * 2) * 15));
 
 		// Embers fade in as they rise and fade out before they die.
-		foreach (var e2 in embers)
+		foreach (var ember in embers)
 		{
 			// Fades in over the first 20 ticks and out over the last 40: age 10 gives 0.5, and ten
 			// ticks before death 0.25.
-			float life = Math.Min(1, Math.Min(e2.age / 20, (e2.life - e2.age) / 40));
+			float life = Math.Min(1, Math.Min(ember.age / 20, (ember.life - ember.age) / 40));
 			if (life <= 0) continue;
-			Glow(g, e2.x, e2.y, e2.size * 3.2f, e2.size * 3.2f, warm, (int)(110 * life));
+			Glow(g, ember.x, ember.y, ember.size * 3.2f, ember.size * 3.2f, warm, (int)(110 * life));
 			using (var ink = new SolidBrush(Color.FromArgb((int)(235 * life), Mix(FireColor, Color.White, 0.55))))
-				g.FillEllipse(ink, e2.x - e2.size / 2, e2.y - e2.size / 2, e2.size, e2.size * 1.3f);
+				g.FillEllipse(ink, ember.x - ember.size / 2, ember.y - ember.size / 2, ember.size, ember.size * 1.3f);
 		}
 
 		g.InterpolationMode = InterpolationMode.HighQualityBilinear;
@@ -667,11 +667,11 @@ class Window : Form
 		}
 
 		// Discord
-		bool qq = hot == Hot.Discord;
+		bool discordHot = hot == Hot.Discord;
 		if (CommunityOn)
 		{
-			if (qq) Glow(g, DiscordBox.X + 179, DiscordBox.Y + 79, 230, 120, Blurple, 120);
-			Plate(g, DiscordBox, Color.FromArgb(220, 24, 22, 46), qq ? Color.FromArgb(160, 170, 255) : Color.FromArgb(180, Blurple), 14);
+			if (discordHot) Glow(g, DiscordBox.X + 179, DiscordBox.Y + 79, 230, 120, Blurple, 120);
+			Plate(g, DiscordBox, Color.FromArgb(220, 24, 22, 46), discordHot ? Color.FromArgb(160, 170, 255) : Color.FromArgb(180, Blurple), 14);
 			Mascot(g, DiscordBox.X + 42, DiscordBox.Y + 42, (float)Math.Sin(seconds * 2.2) * 2.5f);
 			Write(g, K.communityTitle, title, Color.White, new RectangleF(DiscordBox.X + 78, DiscordBox.Y + 14, 270, 28), StringAlignment.Near);
 			Write(g, K.communityText, small, Color.FromArgb(196, 200, 240), new RectangleF(DiscordBox.X + 78, DiscordBox.Y + 42, 275, 22), StringAlignment.Near);
@@ -685,7 +685,7 @@ class Window : Form
 				Write(g, online, small, Color.White, new RectangleF(DiscordBox.X + 93, DiscordBox.Y + 65, 255, 22), StringAlignment.Near);
 			}
 
-			Plate(g, JoinBox, qq ? Color.FromArgb(112, 125, 255) : Blurple, Color.FromArgb(150, 160, 255), 10);
+			Plate(g, JoinBox, discordHot ? Color.FromArgb(112, 125, 255) : Blurple, Color.FromArgb(150, 160, 255), 10);
 			Write(g, K.joinText, label, Color.White, JoinBox, StringAlignment.Center);
 		}
 

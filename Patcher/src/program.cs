@@ -101,8 +101,8 @@ internal static class Program
         string folder = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
         // If the game executable or the marker file already sits beside the launcher, that folder
         // is the install. Otherwise the install is the folderName subfolder.
-        bool generic = File.Exists(Path.Combine(folder, Game)) || File.Exists(Path.Combine(folder, Updater.Marker));
-        string dir = generic ? folder : Path.Combine(folder, S.folderName);
+        bool inPlace = File.Exists(Path.Combine(folder, Game)) || File.Exists(Path.Combine(folder, Updater.Marker));
+        string dir = inPlace ? folder : Path.Combine(folder, S.folderName);
 
         bool single;
         // The name joins the skin name with the hash of the lowercased folder path. Launchers for

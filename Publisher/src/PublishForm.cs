@@ -150,7 +150,7 @@ class PublishForm : Form
         pnl.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         pnl.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         var b = new Button { Text = "...", Width = 30 };
-        b.Click += (sender, e) => { using (var f2 = new FolderBrowserDialog()) if (f2.ShowDialog() == DialogResult.OK) tb.Text = f2.SelectedPath; };
+        b.Click += (sender, e) => { using (var dialog = new FolderBrowserDialog()) if (dialog.ShowDialog() == DialogResult.OK) tb.Text = dialog.SelectedPath; };
         pnl.Controls.Add(tb); pnl.Controls.Add(b);
         return pnl;
     }

@@ -33,10 +33,10 @@ static class PublisherMain {
         try { cfg = js.Deserialize<Dictionary<string, object>>(File.ReadAllText(skin, System.Text.Encoding.UTF8)); }
         catch (Exception ex) { MessageBox.Show("skin.json could not be read. Check commas and quotes.\n\n" + ex.Message, "Publisher"); return; }
 
-        // placeholder is true only when patchUrl is non-blank and lacks "example.com", so the
+        // realAddress is true only when patchUrl is non-blank and lacks "example.com", so the
         // prompt below appears for a blank or example address and never in headless mode.
-        bool placeholder = cfg.ContainsKey("patchUrl") && cfg["patchUrl"].ToString().Trim() != "" && !cfg["patchUrl"].ToString().Contains("example.com");
-        if (!headless && !placeholder &&
+        bool realAddress = cfg.ContainsKey("patchUrl") && cfg["patchUrl"].ToString().Trim() != "" && !cfg["patchUrl"].ToString().Contains("example.com");
+        if (!headless && !realAddress &&
             MessageBox.Show("The update address in skin.json is still the example one.\nPlayers will not be able to download updates until you set \"patchUrl\".\n\nContinue anyway?", "Publisher", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
 
         string keyFile = Path.Combine(dir, "chiave_privata.xml");
