@@ -120,7 +120,7 @@ class Window : Form
 	static Image Res(string name)
 	{
 		// The name must match an embedded manifest resource name exactly.
-		return Image.FromStream(System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(name));
+		return Image.FromStream(Assembly.GetExecutingAssembly().GetManifestResourceStream(name));
 	}
 
 	// Only the UI thread touches the controls. The worker and the thread pool only set fields and
@@ -388,7 +388,7 @@ class Window : Form
 		{
 			// Only our own client, not some other copy that happens to be running.
 			try { if (other.MainModule.FileName.StartsWith(dir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return true; }
-			catch (System.ComponentModel.Win32Exception) { return true; }   // Admin's, so it is playing.
+			catch (Win32Exception) { return true; }                         // Admin's, so it is playing.
 			catch (InvalidOperationException) { }                           // Just left.
 		}
 		return false;
@@ -585,7 +585,6 @@ class Window : Form
 		g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
 
 		// Braziers along the walls, with a heart at the centre.
-		Color warm = FireColor;
 		// Each glows entry gives x, y and radius, converted to floats on every frame.
 		float[][] glows = K.glows.Select(v => new[] { (float)v[0], (float)v[1], (float)v[2] }).ToArray();
 		for (int i = 0; i < glows.Length; i++)
@@ -593,7 +592,7 @@ class Window : Form
 			// Two slow waves plus one quick one: a brazier, not a strobe.
 			double flicker = Math.Sin(seconds * 9 + i * 2.1) * 0.5 + Math.Sin(seconds * 15.7 + i) * 0.3 + Math.Sin(seconds * 3.3 + i * 4) * 0.2;
 			float glowR = glows[i][2] * (float)(1 + flicker * 0.12);
-			Glow(g, glows[i][0], glows[i][1], glowR, glowR * 0.85f, warm, 85 + (int)(flicker * 35));
+			Glow(g, glows[i][0], glows[i][1], glowR, glowR * 0.85f, FireColor, 85 + (int)(flicker * 35));
 		}
 
 		// The ring wakes up when there is somewhere to go, not earlier.
@@ -608,7 +607,7 @@ class Window : Form
 			// ticks before death 0.25.
 			float life = Math.Min(1, Math.Min(ember.age / 20, (ember.life - ember.age) / 40));
 			if (life <= 0) continue;
-			Glow(g, ember.x, ember.y, ember.size * 3.2f, ember.size * 3.2f, warm, (int)(110 * life));
+			Glow(g, ember.x, ember.y, ember.size * 3.2f, ember.size * 3.2f, FireColor, (int)(110 * life));
 			using (var ink = new SolidBrush(Color.FromArgb((int)(235 * life), Mix(FireColor, Color.White, 0.55))))
 				g.FillEllipse(ink, ember.x - ember.size / 2, ember.y - ember.size / 2, ember.size, ember.size * 1.3f);
 		}

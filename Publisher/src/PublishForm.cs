@@ -448,7 +448,7 @@ class PublishForm : Form
         catch (WebException)
         {
             // Some servers refuse to rename over an existing file
-            try { var d = Ftp(to, WebRequestMethods.Ftp.DeleteFile); d.GetResponse().Close(); } catch (WebException) { }
+            try { Ftp(to, WebRequestMethods.Ftp.DeleteFile).GetResponse().Close(); } catch (WebException) { }
             var r = Ftp(from, WebRequestMethods.Ftp.Rename); r.RenameTo = Path.GetFileName(to); r.GetResponse().Close();
         }
     }
@@ -464,7 +464,7 @@ class PublishForm : Form
             cur += "/" + part;
             // Errors are ignored because a folder may already exist. For "var/patch" this creates
             // /var, /var/patch and /var/patch/files in order.
-            try { var m = Ftp(cur, WebRequestMethods.Ftp.MakeDirectory); m.GetResponse().Close(); }
+            try { Ftp(cur, WebRequestMethods.Ftp.MakeDirectory).GetResponse().Close(); }
             catch (WebException) { }
         }
         var have = new HashSet<string>();

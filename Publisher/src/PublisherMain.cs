@@ -30,7 +30,7 @@ static class PublisherMain {
         }
         JavaScriptSerializer js = new JavaScriptSerializer();
         Dictionary<string, object> cfg;
-        try { cfg = js.Deserialize<Dictionary<string, object>>(File.ReadAllText(skin, System.Text.Encoding.UTF8)); }
+        try { cfg = js.Deserialize<Dictionary<string, object>>(File.ReadAllText(skin, Encoding.UTF8)); }
         catch (Exception ex) { MessageBox.Show("skin.json could not be read. Check commas and quotes.\n\n" + ex.Message, "Publisher"); return; }
 
         // realAddress is true only when patchUrl is non-blank and lacks "example.com", so the
@@ -59,7 +59,7 @@ static class PublisherMain {
             // out as compact JSON.
             for (int i = 0; i < keys.Count; i++) sb.Append("  " + js.Serialize(keys[i]) + ": " + js.Serialize(cfg[keys[i]]) + (i < keys.Count - 1 ? "," : "") + "\r\n");
             sb.Append("}\r\n");
-            File.WriteAllText(skin, sb.ToString(), new System.Text.UTF8Encoding(false));
+            File.WriteAllText(skin, sb.ToString(), new UTF8Encoding(false));
         }
 
         string gameName = cfg.ContainsKey("name") ? cfg["name"].ToString() : "Game";
